@@ -64,10 +64,9 @@ public sealed class VoteScriptTests : IDisposable
         var port = FreePort();
         var data = Path.Combine(root, "site.json");
         File.WriteAllText(data, $$"""{ "ApiKey": "key", "Votes": { "{{player}}": {{votes}} }, "Codes": {{codes}} }""");
-        site = Process.Start("dotnet", [Path.Combine(AppContext.BaseDirectory, "rewards.dll"), $"http://127.0.0.1:{port}/", data]);
-        for (var tries = 0; ; tries++)
-            try { new TcpClient("127.0.0.1", port).Dispose(); break; }
-            catch (SocketException) when (tries < 200) { Thread.Sleep(50); }
+        site = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "rewards.dll"), $"http://127.0.0.1:{port}/", data])
+        { RedirectStandardOutput = true })!;
+        site.StandardOutput.ReadLine(); // "listening on ..." once it listens
         Load($"http://127.0.0.1:{port}");
     }
 
