@@ -244,13 +244,13 @@ public sealed class VoteScriptCS2 : BasePlugin, IPluginConfig<VoteConfig>
             {
                 // A value starting with '#' is a group. Anything else, starting with '@', is a
                 // permission.
-                if (entry.Value[0] == '#') AdminManager.AddPlayerToGroup(sid, new[] { entry.Value });
-                else AdminManager.AddPlayerPermissions(sid, new[] { entry.Value });
+                if (entry.Value[0] == '#') AdminManager.AddPlayerToGroup(sid, entry.Value);
+                else AdminManager.AddPlayerPermissions(sid, entry.Value);
             }
             else
             {
-                if (entry.Value[0] == '#') AdminManager.RemovePlayerFromGroup(sid, true, new[] { entry.Value });
-                else AdminManager.RemovePlayerPermissions(sid, new[] { entry.Value });
+                if (entry.Value[0] == '#') AdminManager.RemovePlayerFromGroup(sid, true, entry.Value);
+                else AdminManager.RemovePlayerPermissions(sid, entry.Value);
                 // The slot is removed once it has expired, so the removal runs only once.
                 stored.Until.Remove(slot);
                 Keep();
