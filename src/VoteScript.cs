@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CounterStrikeSharp.API;
@@ -14,22 +15,23 @@ using CounterStrikeSharp.API.Modules.Admin;
 using CounterStrikeSharp.API.Modules.Commands;
 using CounterStrikeSharp.API.Modules.Entities;
 using CounterStrikeSharp.API.Modules.Timers;
+using CounterStrikeSharp.API.Modules.Utils;
 
 namespace VoteScriptCS2;
 
 public sealed class VoteConfig : BasePluginConfig
 {
-    [System.Text.Json.Serialization.JsonPropertyName("Url")]
+    [JsonPropertyName("Url")]
     public string Url { get; set; } = "https://rewards.example";
-    [System.Text.Json.Serialization.JsonPropertyName("ApiKey")]
+    [JsonPropertyName("ApiKey")]
     public string ApiKey { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("Commands")]
+    [JsonPropertyName("Commands")]
     public Dictionary<string, List<string>> Commands { get; set; } = new() { ["credits"] = new() { "css_givecredits {steamid} {amount}" } };
-    [System.Text.Json.Serialization.JsonPropertyName("Groups")]
+    [JsonPropertyName("Groups")]
     public Dictionary<string, string> Groups { get; set; } = new();
-    [System.Text.Json.Serialization.JsonPropertyName("Places")]
+    [JsonPropertyName("Places")]
     public Dictionary<string, float[]> Places { get; set; } = new();
-    [System.Text.Json.Serialization.JsonPropertyName("MaxDays")]
+    [JsonPropertyName("MaxDays")]
     public int MaxDays { get; set; } = 365;
 }
 
@@ -209,7 +211,7 @@ public sealed class VoteScriptCS2 : BasePlugin, IPluginConfig<VoteConfig>
         // A place must hold exactly three floats, x, y and z. The velocity is reset to zero.
         if (kind == "teleport" && Place(item.key) is { } place && Config.Places.TryGetValue(place, out var pos) && pos.Length == 3)
         {
-            player.PlayerPawn.Value!.Teleport(new CounterStrikeSharp.API.Modules.Utils.Vector(pos[0], pos[1], pos[2]), null, new CounterStrikeSharp.API.Modules.Utils.Vector(0, 0, 0));
+            player.PlayerPawn.Value!.Teleport(new Vector(pos[0], pos[1], pos[2]), null, new Vector(0, 0, 0));
             return;
         }
 
